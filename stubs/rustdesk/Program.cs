@@ -22,13 +22,11 @@ namespace GarnoRo.Stub
             foreach (string raw in File.ReadAllLines(path, new UTF8Encoding(false)))
             {
                 string line = raw.Trim();
+                int equals = line.IndexOf('=');
                 // Section headers prefix the names below them, as in "options.key".
                 if (line.StartsWith("[", StringComparison.Ordinal)) section = line.Trim('[', ']') + ".";
-                else if (line.IndexOf('=') > 0 && !line.StartsWith("#", StringComparison.Ordinal))
-                {
-                    int equals = line.IndexOf('=');
+                else if (equals > 0 && !line.StartsWith("#", StringComparison.Ordinal))
                     Console.WriteLine(section + line.Substring(0, equals).Trim() + " = " + line.Substring(equals + 1).Trim().Trim('\''));
-                }
             }
             return 0;
         }
