@@ -60,7 +60,7 @@ namespace GarnoRo
             File.WriteAllBytes(temp, data);
             // If the old exe is locked, a timestamped name is used instead.
             try { if (File.Exists(path)) File.Delete(path); }
-            catch (IOException) { path = Path.Combine(dir, "rustdesk-" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".exe"); }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { path = Path.Combine(dir, "rustdesk-" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".exe"); }
             File.Move(temp, path);
             return path;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
@@ -79,6 +80,17 @@ namespace GarnoRo.Tests
 
             File.WriteAllBytes(path, new byte[] { 1 });
             Assert.Equal(Embedded(), File.ReadAllBytes((string)Call("ExtractRustDesk")));
+
+            // An immutable old copy is refused deletion with access denied, as a running exe is on Windows.
+            File.WriteAllBytes(path, new byte[] { 1 });
+            Process.Start("chattr", "+i " + path).WaitForExit();
+            try
+            {
+                string other = (string)Call("ExtractRustDesk");
+                Assert.NotEqual(path, other);
+                Assert.Equal(Embedded(), File.ReadAllBytes(other));
+            }
+            finally { Process.Start("chattr", "-i " + path).WaitForExit(); }
         }
 
         [Fact]
